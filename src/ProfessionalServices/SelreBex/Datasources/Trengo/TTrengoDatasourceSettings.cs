@@ -1,0 +1,7 @@
+namespace RUCS2017DatasourceTrengo
+{
+    public class TTrengoDatasourceSettings
+    {
+        public string Token { get; set; }
+    }
+}
