@@ -29,7 +29,7 @@ namespace RUCS2017DatasourceTrengo
                 {
                     if (mContactsNextLink == null)
                     {
-                        mContactsNextLink = $"{cTrengoApiContactsBaseUrl}?page=1";
+                        mContactsNextLink = $"{mSettings.ApiContactsBaseUrl ?? cTrengoApiContactsBaseUrl}?page=1";
                     }
 
                     AddDatasourceRowsContacts(aList);
@@ -54,14 +54,7 @@ namespace RUCS2017DatasourceTrengo
 
         protected void AddDatasourceRowsContacts(List<string[]> aList)
         {
-            var request = (HttpWebRequest)WebRequest.Create(mContactsNextLink);
-            request.Headers["Authorization"] = $"Bearer {mSettings.Token}";
-            request.ContentType = "application/json";
-            request.Accept = "application/json";
-            request.Method = "GET";
-            request.Timeout = 60000; // 60 seconds;
-
-            var responseBody = GetRequestResponse(request);
+            var responseBody = GetRequestResponse(mContactsNextLink);
 
             if (!string.IsNullOrEmpty(responseBody))
             {
@@ -114,11 +107,22 @@ namespace RUCS2017DatasourceTrengo
             }
         }
 
-        protected string GetRequestResponse(HttpWebRequest aRequest, int aRetries = 6)
+        protected HttpWebRequest CreateRequest(string aUrl)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(aUrl);
+            request.Headers["Authorization"] = $"Bearer {mSettings.Token}";
+            request.ContentType = "application/json";
+            request.Accept = "application/json";
+            request.Method = "GET";
+            request.Timeout = 60000; // 60 seconds;
+            return request;
+        }
+
+        protected string GetRequestResponse(string aUrl, int aRetries = 6)
         {
             try
             {
-                using (var response = (HttpWebResponse)aRequest.GetResponse())
+                using (var response = (HttpWebResponse)CreateRequest(aUrl).GetResponse())
                 {
                     var requestsRemaining = response.GetResponseHeader("x-ratelimit-remaining");
                     if (!string.IsNullOrEmpty(requestsRemaining))
@@ -163,7 +167,7 @@ namespace RUCS2017DatasourceTrengo
                                 if (aRetries > 0)
                                 {
                                     Thread.Sleep(10000);
-                                    return GetRequestResponse(aRequest, --aRetries);
+                                    return GetRequestResponse(aUrl, --aRetries);
                                 }
                                 else
                                 {
@@ -188,12 +192,12 @@ namespace RUCS2017DatasourceTrengo
                         if (aRetries == 2)
                         {
                             Thread.Sleep(10000);
-                            return GetRequestResponse(aRequest, 1);
+                            return GetRequestResponse(aUrl, 1);
                         }
                         else if (aRetries == 1)
                         {
                             Thread.Sleep(30000);
-                            return GetRequestResponse(aRequest, 0);
+                            return GetRequestResponse(aUrl, 0);
                         }
                         else
                         {

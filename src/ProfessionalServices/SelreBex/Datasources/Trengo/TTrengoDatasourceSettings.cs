@@ -3,5 +3,6 @@ namespace RUCS2017DatasourceTrengo
     public class TTrengoDatasourceSettings
     {
         public string Token { get; set; }
+        public string ApiContactsBaseUrl { get; set; }
     }
 }

@@ -1,0 +1,44 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace RUCS2017DatasourceTrengo.Tests
+{
+    public class TScriptedServer
+    {
+        private readonly HttpListener mListener = new HttpListener();
+
+        public int Requests { get; private set; }
+        public string Url { get; }
+
+        public TScriptedServer(string aRateLimitRemaining, params (int Status, string Body)[] aAnswers)
+        {
+            Url = $"http://127.0.0.1:{FreePort()}/";
+            mListener.Prefixes.Add(Url);
+            mListener.Start();
+            new Thread(() =>
+            {
+                foreach (var answer in aAnswers)
+                {
+                    var response = mListener.GetContext().Response;
+                    Requests++;
+                    response.StatusCode = answer.Status;
+                    response.Headers["x-ratelimit-remaining"] = aRateLimitRemaining;
+                    var bytes = Encoding.UTF8.GetBytes(answer.Body);
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
