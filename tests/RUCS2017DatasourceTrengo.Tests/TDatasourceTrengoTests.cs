@@ -60,6 +60,15 @@ namespace RUCS2017DatasourceTrengo.Tests
             return new JObject { ["data"] = new JArray(contacts), ["links"] = new JObject { ["next"] = null } }.ToString();
         }
 
+        private static string StartTrengoApi(string aContacts, int aPageSize)
+        {
+            var contactsFile = Path.GetTempFileName();
+            File.WriteAllText(contactsFile, aContacts);
+            var server = new TTrengoApiServer(contactsFile, "secret", TScriptedServer.FreePort(), aPageSize);
+            server.Start();
+            return server.ContactsUrl;
+        }
+
         [Fact]
         public void TakesTokenAndDeclaresFields()
         {
@@ -81,12 +90,9 @@ namespace RUCS2017DatasourceTrengo.Tests
         [Fact]
         public void ImportsPhoneContactsPageByPageInBatches()
         {
-            var contactsFile = Path.GetTempFileName();
-            File.WriteAllText(contactsFile, JObject.Parse(Page(Enumerable.Range(1, 12).ToArray()))["data"].ToString());
-            var server = new TTrengoApiServer(contactsFile, "secret", TScriptedServer.FreePort(), 4);
-            server.Start();
+            var url = StartTrengoApi(JObject.Parse(Page(Enumerable.Range(1, 12).ToArray()))["data"].ToString(), 4);
 
-            var batches = Import(Initialize(Settings("secret", server.ContactsUrl)), 5);
+            var batches = Import(Initialize(Settings("secret", url)), 5);
 
             Assert.Equal(new[] { 6, 4 }, batches.Select(aBatch => aBatch.Count));
             Assert.Equal(new[] { 1, 2, 4, 5, 6, 8, 9, 10, 11, 12 }.Select(Row), batches.SelectMany(aBatch => aBatch));
@@ -109,11 +115,7 @@ namespace RUCS2017DatasourceTrengo.Tests
         [Fact]
         public void FailsOnAWrongToken()
         {
-            var contactsFile = Path.GetTempFileName();
-            File.WriteAllText(contactsFile, "[]");
-            var server = new TTrengoApiServer(contactsFile, "secret", TScriptedServer.FreePort());
-            server.Start();
-            var datasource = Initialize(Settings("wrong", server.ContactsUrl));
+            var datasource = Initialize(Settings("wrong", StartTrengoApi("[]", 25)));
 
             Assert.StartsWith("ProtocolError. Code=Unauthorized", Assert.Throws<Exception>(() => Import(datasource, 5)).Message);
             Assert.True(datasource.Failed);
