@@ -46,9 +46,9 @@ namespace RUCS2017DatasourceTrengo.Tests
             return new[] { $"+312000{aId:00}", $"Name {aId}", $"Full {aId}", $"c{aId}@example.com", $"https://app.trengo.com/contacts/{aId}" };
         }
 
-        private static string Page(params int[] aIds)
+        private static JArray Contacts(params int[] aIds)
         {
-            var contacts = aIds.Select(aId => new JObject
+            return new JArray(aIds.Select(aId => new JObject
             {
                 ["id"] = aId,
                 ["display_name"] = $" Name {aId} ",
@@ -56,8 +56,12 @@ namespace RUCS2017DatasourceTrengo.Tests
                 ["email"] = $"c{aId}@example.com",
                 ["phone"] = aId == 7 ? null : $"+312000{aId:00}",
                 ["is_phone"] = aId != 3
-            });
-            return new JObject { ["data"] = new JArray(contacts), ["links"] = new JObject { ["next"] = null } }.ToString();
+            }));
+        }
+
+        private static string Page(params int[] aIds)
+        {
+            return new JObject { ["data"] = Contacts(aIds), ["links"] = new JObject { ["next"] = null } }.ToString();
         }
 
         private static string StartTrengoApi(string aContacts, int aPageSize)
@@ -90,7 +94,7 @@ namespace RUCS2017DatasourceTrengo.Tests
         [Fact]
         public void ImportsPhoneContactsPageByPageInBatches()
         {
-            var url = StartTrengoApi(JObject.Parse(Page(Enumerable.Range(1, 12).ToArray()))["data"].ToString(), 4);
+            var url = StartTrengoApi(Contacts(Enumerable.Range(1, 12).ToArray()).ToString(), 4);
 
             var batches = Import(Initialize(Settings("secret", url)), 5);
 

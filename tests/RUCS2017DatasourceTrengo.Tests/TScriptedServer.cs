@@ -7,21 +7,20 @@ namespace RUCS2017DatasourceTrengo.Tests
 {
     public class TScriptedServer
     {
-        private readonly HttpListener mListener = new HttpListener();
-
         public int Requests { get; private set; }
         public string Url { get; }
 
         public TScriptedServer(string aRateLimitRemaining, params (int Status, string Body)[] aAnswers)
         {
             Url = $"http://127.0.0.1:{FreePort()}/";
-            mListener.Prefixes.Add(Url);
-            mListener.Start();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(Url);
+            listener.Start();
             new Thread(() =>
             {
                 foreach (var answer in aAnswers)
                 {
-                    var response = mListener.GetContext().Response;
+                    var response = listener.GetContext().Response;
                     Requests++;
                     response.StatusCode = answer.Status;
                     response.Headers["x-ratelimit-remaining"] = aRateLimitRemaining;
