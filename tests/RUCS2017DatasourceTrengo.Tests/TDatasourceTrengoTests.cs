@@ -106,13 +106,14 @@ namespace RUCS2017DatasourceTrengo.Tests
         [Fact]
         public void RetriesWithANewRequestAfterTooManyRequests()
         {
-            var server = new TScriptedServer("9", (429, ""), (200, Page(1)));
+            var server = new TScriptedServer("9", (429, "{\"message\":\"Too Many Attempts.\"}"), (200, Page(1)));
             var watch = Stopwatch.StartNew();
 
             var batches = Import(Initialize(Settings("secret", server.Url)), 5);
 
             Assert.Equal(new[] { Row(1) }, batches.SelectMany(aBatch => aBatch));
             Assert.Equal(2, server.Requests);
+            Assert.Single(server.Clients);
             Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(15));
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,6 +10,7 @@ namespace RUCS2017DatasourceTrengo.Tests
     {
         public int Requests { get; private set; }
         public string Url { get; }
+        public HashSet<string> Clients { get; } = new HashSet<string>();
 
         public TScriptedServer(string aRateLimitRemaining, params (int Status, string Body)[] aAnswers)
         {
@@ -20,7 +22,9 @@ namespace RUCS2017DatasourceTrengo.Tests
             {
                 foreach (var answer in aAnswers)
                 {
-                    var response = listener.GetContext().Response;
+                    var context = listener.GetContext();
+                    Clients.Add(context.Request.RemoteEndPoint.ToString());
+                    var response = context.Response;
                     Requests++;
                     response.StatusCode = answer.Status;
                     response.Headers["x-ratelimit-remaining"] = aRateLimitRemaining;

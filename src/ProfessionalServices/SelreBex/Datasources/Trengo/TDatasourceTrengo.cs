@@ -163,6 +163,7 @@ namespace RUCS2017DatasourceTrengo
                                 {
                                     FireLogEvent(TDatasourceLogLevelEnum.ll_info, $"RetryAfter not found");
                                 }
+                                kresponse.Dispose();
 
                                 if (aRetries > 0)
                                 {
