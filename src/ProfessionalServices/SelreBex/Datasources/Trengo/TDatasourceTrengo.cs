@@ -150,11 +150,11 @@ namespace RUCS2017DatasourceTrengo
                 switch (e.Status)
                 {
                     case WebExceptionStatus.ProtocolError:
-                        if (e.Response is HttpWebResponse kresponse)
+                        if (e.Response is HttpWebResponse errorResponse)
                         {
-                            if (kresponse.StatusCode == (HttpStatusCode)429) // Too many requests
+                            if (errorResponse.StatusCode == (HttpStatusCode)429) // Too many requests
                             {
-                                var retryAfter = kresponse.GetResponseHeader("Retry-After");
+                                var retryAfter = errorResponse.GetResponseHeader("Retry-After");
                                 if (!string.IsNullOrEmpty(retryAfter))
                                 {
                                     FireLogEvent(TDatasourceLogLevelEnum.ll_info, $"RetryAfter={retryAfter}");
@@ -163,7 +163,7 @@ namespace RUCS2017DatasourceTrengo
                                 {
                                     FireLogEvent(TDatasourceLogLevelEnum.ll_info, $"RetryAfter not found");
                                 }
-                                kresponse.Dispose();
+                                errorResponse.Dispose();
 
                                 if (aRetries > 0)
                                 {
@@ -176,14 +176,14 @@ namespace RUCS2017DatasourceTrengo
                                 }
                             }
 
-                            var statusCode = kresponse.StatusCode;
+                            var statusCode = errorResponse.StatusCode;
                             string body;
 
-                            using (var streamReader = new StreamReader(kresponse.GetResponseStream()))
+                            using (var streamReader = new StreamReader(errorResponse.GetResponseStream()))
                             {
                                 body = streamReader.ReadToEnd();
                             }
-                            throw new Exception($"ProtocolError. Code={kresponse.StatusCode}. Body={body}");
+                            throw new Exception($"ProtocolError. Code={errorResponse.StatusCode}. Body={body}");
                         }
                         else
                         {
