@@ -161,7 +161,7 @@ namespace RUCS2017DatasourceTrengo
                                 }
                                 else
                                 {
-                                    FireLogEvent(TDatasourceLogLevelEnum.ll_info, $"RetryAfter not found");
+                                    FireLogEvent(TDatasourceLogLevelEnum.ll_info, "RetryAfter not found");
                                 }
                                 errorResponse.Dispose();
 
@@ -176,7 +176,6 @@ namespace RUCS2017DatasourceTrengo
                                 }
                             }
 
-                            var statusCode = errorResponse.StatusCode;
                             string body;
 
                             using (var streamReader = new StreamReader(errorResponse.GetResponseStream()))
@@ -187,7 +186,7 @@ namespace RUCS2017DatasourceTrengo
                         }
                         else
                         {
-                            throw new Exception($"ProtocolError. No response provided.");
+                            throw new Exception("ProtocolError. No response provided.");
                         }
                     case WebExceptionStatus.Timeout:
                         if (aRetries == 2)
